@@ -251,12 +251,12 @@ namespace Setup
                     msiExecArguments += " " + userArguments.ToString();
             }
 
-            int retCode2;
+            int exitCode;
 
             // Remove previously installed features of different editions.
-            if ((retCode2 = RemovePreviousFeatures()) != 0)
+            if ((exitCode = RemovePreviousFeatures()) != 0)
             {
-                return retCode2;
+                return exitCode;
             }
 
             return StartMsiExec(msiExecArguments);
