@@ -302,7 +302,7 @@ namespace Setup
             
             foreach (KeyValuePair<string,string> obsoleteFeature in obsoleteFeatures)
             {
-                if (MsiGetProductCode(obsoleteFeature.Key, productCodeStringBuilder) != 0)
+                if (MsiGetProductCode(obsoleteFeature.Key, productCodeStringBuilder) != ERROR_SUCCESS)
                     continue;
                 
                 INSTALLSTATE installState = MsiQueryFeatureState(productCodeStringBuilder.ToString(), obsoleteFeature.Value);
